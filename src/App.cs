@@ -145,6 +145,9 @@ internal partial class App
     public App()
     {
         TimerResScript = Path.Combine(TimerResDir, "timer-res.ps1");
+        // MELVOLOR_LICENSE_SERVER=host:port points the licence check at that server alone.
+        string licenseServer = Environment.GetEnvironmentVariable("MELVOLOR_LICENSE_SERVER");
+        if (!string.IsNullOrEmpty(licenseServer)) { KaHost = licenseServer; KaFallbacks = new string[0]; }
     }
 
     public void NoOp()
@@ -412,8 +415,15 @@ internal partial class App
     }
     public static int RunCmdCode(string line)
     {
-        ProcessStartInfo psi = new ProcessStartInfo("cmd.exe");
-        psi.Arguments = "/d /c \"" + line + "\"";
+        string output = null, error = null;
+        return RunHidden("cmd.exe", "/d /c \"" + line + "\"", ref output, ref error);
+    }
+
+    // Runs a program without a window and gathers both of its streams.
+    public static int RunHidden(string fileName, string arguments, ref string output, ref string error)
+    {
+        ProcessStartInfo psi = new ProcessStartInfo(fileName);
+        psi.Arguments = arguments;
         psi.UseShellExecute = false;
         psi.CreateNoWindow = true;
         psi.RedirectStandardOutput = true;
@@ -426,6 +436,8 @@ internal partial class App
         p.BeginOutputReadLine();
         p.BeginErrorReadLine();
         p.WaitForExit();
+        output = coll.Text();
+        error = errColl.Text();
         return p.ExitCode;
     }
 
