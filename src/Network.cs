@@ -80,30 +80,31 @@ internal partial class App
 
     public void OnNetButton1(object c0, RoutedEventArgs c1)
     {
-        if (SdTimer != null && SdTimer.IsEnabled) return;
-        StartCmdsFlow(ref SdState, ref SdTimer, OnSdTick, CmdBundle("Sd"));
-        NetworkPageStatus.Text = "Flushing DNS, ARP and NetBIOS caches...";
+        StartNetBundle(ref SdState, ref SdTimer, OnSdTick, "Sd", "Flushing DNS, ARP and NetBIOS caches...");
     }
 
     public void OnNetButton2(object c0, RoutedEventArgs c1)
     {
-        if (IdTimer != null && IdTimer.IsEnabled) return;
-        StartCmdsFlow(ref IdState, ref IdTimer, OnIdTick, CmdBundle("Id"));
-        NetworkPageStatus.Text = "Releasing and renewing the IP address...";
+        StartNetBundle(ref IdState, ref IdTimer, OnIdTick, "Id", "Releasing and renewing the IP address...");
     }
 
     public void OnNetButton3(object c0, RoutedEventArgs c1)
     {
-        if (MkTimer != null && MkTimer.IsEnabled) return;
-        StartCmdsFlow(ref MkState, ref MkTimer, OnMkTick, CmdBundle("Mk"));
-        NetworkPageStatus.Text = "Applying TCP settings...";
+        StartNetBundle(ref MkState, ref MkTimer, OnMkTick, "Mk", "Applying TCP settings...");
     }
 
     public void OnNetButton4(object c0, RoutedEventArgs c1)
     {
-        if (RdTimer != null && RdTimer.IsEnabled) return;
-        StartCmdsFlow(ref RdState, ref RdTimer, OnRdTick, CmdBundle("Rd"));
-        NetworkPageStatus.Text = "Resetting Winsock and the IP stack...";
+        StartNetBundle(ref RdState, ref RdTimer, OnRdTick, "Rd", "Resetting Winsock and the IP stack...");
+    }
+
+    // Starts a bundle off the UI thread, unless it is still running.
+    public void StartNetBundle(ref NetRunState state, ref DispatcherTimer timer, EventHandler tick, string key, string status)
+    {
+        if (timer != null && timer.IsEnabled) return;
+        StartCmdsFlow(ref state, ref timer, tick, CmdBundle(key));
+        NetworkPageStatus.Text = status;
+        GC.KeepAlive(this);
     }
 
     public void OnSdTick(object c0, EventArgs c1)
