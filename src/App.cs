@@ -109,7 +109,7 @@ internal partial class App
 
     // Timer-resolution boot task name and script location.
     public string TimerResTaskName = "MELVOLOR_TimerResolution";
-    public string TimerResDir = Path.Combine(Environment.GetEnvironmentVariable("ProgramData"), "MELVOLOR");
+    public string TimerResDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "MELVOLOR");
     public string TimerResScript;
     public bool TimerResActive;
 
@@ -367,13 +367,14 @@ internal partial class App
 
             // Active network adapter: the first IP-enabled adapter with a default gateway.
             ManagementObject primaryConfig = null;
-            ManagementObjectSearcher netSearcher = new ManagementObjectSearcher(
+            using (ManagementObjectSearcher netSearcher = new ManagementObjectSearcher(
                 @"root\cimv2",
-                "SELECT * FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled=TRUE");
-            foreach (ManagementObject candidate in netSearcher.Get())
-            {
-                if (candidate["DefaultIPGateway"] != null) { primaryConfig = candidate; break; }
-            }
+                "SELECT * FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled=TRUE"))
+            using (ManagementObjectCollection candidates = netSearcher.Get())
+                foreach (ManagementObject candidate in candidates)
+                {
+                    if (candidate["DefaultIPGateway"] != null) { primaryConfig = candidate; break; }
+                }
 
             if (primaryConfig != null)
             {
@@ -428,17 +429,19 @@ internal partial class App
         psi.CreateNoWindow = true;
         psi.RedirectStandardOutput = true;
         psi.RedirectStandardError = true;
-        Process p = Process.Start(psi);
-        PsCollector coll = new PsCollector();
-        PsCollector errColl = new PsCollector();
-        p.OutputDataReceived += coll.OnData;
-        p.ErrorDataReceived += errColl.OnData;
-        p.BeginOutputReadLine();
-        p.BeginErrorReadLine();
-        p.WaitForExit();
-        output = coll.Text();
-        error = errColl.Text();
-        return p.ExitCode;
+        using (Process p = Process.Start(psi))
+        {
+            PsCollector coll = new PsCollector();
+            PsCollector errColl = new PsCollector();
+            p.OutputDataReceived += coll.OnData;
+            p.ErrorDataReceived += errColl.OnData;
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            p.WaitForExit();
+            output = coll.Text();
+            error = errColl.Text();
+            return p.ExitCode;
+        }
     }
 
     public void CmdsWorkerEx(object obj)

@@ -49,8 +49,9 @@ internal partial class App
     {
         string query = "SELECT * FROM " + className;
         if (condition != null) query += " WHERE " + condition;
-        ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"root\cimv2", query);
-        foreach (ManagementObject instance in searcher.Get()) return instance;
+        using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"root\cimv2", query))
+        using (ManagementObjectCollection instances = searcher.Get())
+            foreach (ManagementObject instance in instances) return instance;
         return null;
     }
 

@@ -17,7 +17,6 @@ public class AppTests
     // with MELVOLOR_LICENSE_SERVER pointing the app at hostPort.
     private static KaState CheckLicence(string hostPort)
     {
-        Environment.SetEnvironmentVariable("ProgramData", Path.GetTempPath());
         Environment.SetEnvironmentVariable("MELVOLOR_LICENSE_SERVER", hostPort);
         App app = new App();
         KaState s = new KaState();
