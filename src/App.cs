@@ -230,14 +230,14 @@ internal partial class App
     }
 
     // Nav-button "active" style; $hex in the XAML is replaced by the page accent.
-    public Style NewRigNavActiveStyle(string hex)
+    public Style NewNavActiveStyle(string hex)
     {
         Style st = (Style)XamlReader.Parse(new string(NavActiveStyleXaml).Replace("$hex", hex));
         GC.KeepAlive(this);
         return st;
     }
 
-    public void SetRigPageAccent(string pageName)
+    public void SetPageAccent(string pageName)
     {
         // Walks the active page's visual tree and recolors cyan text and accent-filled
         // buttons to the page's own accent.
@@ -293,22 +293,22 @@ internal partial class App
         if (pageName == "Overview")
         {
             PageOverview.Visibility = Visibility.Visible;
-            NavOverview.Style = NewRigNavActiveStyle(AccentOf("Overview"));
+            NavOverview.Style = NewNavActiveStyle(AccentOf("Overview"));
         }
         else if (pageName == "Network")
         {
             PageNetwork.Visibility = Visibility.Visible;
-            NavNetwork.Style = NewRigNavActiveStyle(AccentOf("Network"));
+            NavNetwork.Style = NewNavActiveStyle(AccentOf("Network"));
         }
         else if (pageName == "Settings")
         {
             PageSettings.Visibility = Visibility.Visible;
-            NavSettings.Style = NewRigNavActiveStyle(AccentOf("Settings"));
+            NavSettings.Style = NewNavActiveStyle(AccentOf("Settings"));
         }
         else if (pageName == "Adapter")
         {
             PageAdapter.Visibility = Visibility.Visible;
-            NavAdapter.Style = NewRigNavActiveStyle(AccentOf("Adapter"));
+            NavAdapter.Style = NewNavActiveStyle(AccentOf("Adapter"));
         }
         // Each sidebar label keeps its own page accent, active or not.
         string OvHex = AccentOf("Overview");
@@ -323,7 +323,7 @@ internal partial class App
         string AdpHex = AccentOf("Adapter");
         Brush BrAdp = (Brush)new BrushConverter().ConvertFromString(AdpHex);
         NavAdapter.Foreground = BrAdp;
-        SetRigPageAccent(pageName);
+        SetPageAccent(pageName);
     }
 
     public void UpdateSystemSnapshot()
@@ -444,7 +444,7 @@ internal partial class App
         }
     }
 
-    public void CmdsWorkerEx(object obj)
+    public void CmdsWorker(object obj)
     {
         NetRunState state = (NetRunState)obj;
         string[] cmds = state.Commands;
@@ -567,7 +567,7 @@ internal partial class App
     {
         state = new NetRunState();
         state.Commands = cmds;
-        Thread worker = new Thread(CmdsWorkerEx);
+        Thread worker = new Thread(CmdsWorker);
         worker.IsBackground = true;
         worker.Start(state);
         timer = new DispatcherTimer();

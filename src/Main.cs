@@ -5,7 +5,7 @@ using System.Windows.Markup;
 
 internal partial class App
 {
-    // Active nav-button style: $hex is the page accent (see NewRigNavActiveStyle).
+    // Active nav-button style: $hex is the page accent (see NewNavActiveStyle).
     public static char[] NavActiveStyleXaml = (
         "<Style xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" TargetType=\"Button\">" +
         "<Setter Property=\"Height\" Value=\"40\"/><Setter Property=\"Margin\" Value=\"12,2\"/>" +
