@@ -168,11 +168,9 @@ internal partial class App
 
     public void OnGifTick(object c0, EventArgs c1)
     {
-        BitmapSource[] f = GifFrames;
-        int idx = (GifFrameIndex + 1) % f.Length;
-        GifFrameIndex = idx;
-        BackgroundGif.Source = f[idx];
-        LoaderBgGif.Source = f[GifFrameIndex];
+        GifFrameIndex = (GifFrameIndex + 1) % GifFrames.Length;
+        BackgroundGif.Source = GifFrames[GifFrameIndex];
+        LoaderBgGif.Source = GifFrames[GifFrameIndex];
         GC.KeepAlive(this);
     }
 
@@ -190,21 +188,15 @@ internal partial class App
     {
         window.Width = 1120;
         window.Height = 700;
-        double top;
-        double left = (SystemParameters.WorkArea.Width - 1120.0) * 0.5;
-        window.Left = left;
-        Rect work = SystemParameters.WorkArea;
-        top = (work.Height - 700.0) * 0.5;
-        window.Top = top;
+        window.Left = (SystemParameters.WorkArea.Width - 1120.0) * 0.5;
+        window.Top = (SystemParameters.WorkArea.Height - 700.0) * 0.5;
         IsFilledToWorkArea = false;
     }
 
     public void UpdateRootClip()
     {
         if (RootBorder.ActualWidth <= 0 || RootBorder.ActualHeight <= 0) { GC.KeepAlive(this); return; }
-        Rect rect = new Rect(0.0, 0.0, RootBorder.ActualWidth, RootBorder.ActualHeight);
-        RectangleGeometry g = new RectangleGeometry(rect, 14.0, 14.0);
-        RootBorder.Clip = g;
+        RootBorder.Clip = new RectangleGeometry(new Rect(0.0, 0.0, RootBorder.ActualWidth, RootBorder.ActualHeight), 14.0, 14.0);
         GC.KeepAlive(this);
     }
 
@@ -241,40 +233,38 @@ internal partial class App
     {
         // Walks the active page's visual tree and recolors cyan text and accent-filled
         // buttons to the page's own accent.
-        string Accent = AccentOf(pageName);
-        if (Accent == null) { GC.KeepAlive(this); return; }
-        SolidColorBrush Br = (SolidColorBrush)new BrushConverter().ConvertFromString(Accent);
-        FrameworkElement Panel = null;
-        if (pageName == "Overview") Panel = PageOverview;
-        else if (pageName == "Network") Panel = PageNetwork;
-        else if (pageName == "Settings") Panel = PageSettings;
-        else if (pageName == "Adapter") Panel = PageAdapter;
-        if (Panel == null) { GC.KeepAlive(this); return; }
-        Brush FromCyan = window.TryFindResource("CyanBrush") as Brush;
-        Brush FromTeal = window.TryFindResource("AccentSolidBrush") as Brush;
-        Stack<object> Stack = new Stack<object>();
-        Stack.Push(Panel);
-        while (Stack.Count > 0)
+        string accent = AccentOf(pageName);
+        if (accent == null) { GC.KeepAlive(this); return; }
+        SolidColorBrush accentBrush = (SolidColorBrush)new BrushConverter().ConvertFromString(accent);
+        FrameworkElement panel = null;
+        if (pageName == "Overview") panel = PageOverview;
+        else if (pageName == "Network") panel = PageNetwork;
+        else if (pageName == "Settings") panel = PageSettings;
+        else if (pageName == "Adapter") panel = PageAdapter;
+        if (panel == null) { GC.KeepAlive(this); return; }
+        SolidColorBrush fromCyan = window.TryFindResource("CyanBrush") as SolidColorBrush;
+        SolidColorBrush fromTeal = window.TryFindResource("AccentSolidBrush") as SolidColorBrush;
+        Stack<object> stack = new Stack<object>();
+        stack.Push(panel);
+        while (stack.Count > 0)
         {
-            object node = Stack.Pop();
-            TextBlock Tb = node as TextBlock;
-            if (Tb != null)
+            object node = stack.Pop();
+            TextBlock text = node as TextBlock;
+            if (text != null)
             {
-                SolidColorBrush Tbr = Tb.Foreground as SolidColorBrush;
-                SolidColorBrush Mb = FromCyan as SolidColorBrush;
-                if (Tbr != null && Mb != null && Tbr.Color == Mb.Color) Tb.Foreground = Br;
+                SolidColorBrush foreground = text.Foreground as SolidColorBrush;
+                if (foreground != null && fromCyan != null && foreground.Color == fromCyan.Color) text.Foreground = accentBrush;
             }
-            Button Bt = node as Button;
-            if (Bt != null)
+            Button button = node as Button;
+            if (button != null)
             {
-                SolidColorBrush Bbr = Bt.Background as SolidColorBrush;
-                SolidColorBrush Cb = FromTeal as SolidColorBrush;
-                if (Bbr != null && Cb != null && Bbr.Color == Cb.Color) Bt.Background = Br;
+                SolidColorBrush background = button.Background as SolidColorBrush;
+                if (background != null && fromTeal != null && background.Color == fromTeal.Color) button.Background = accentBrush;
             }
-            Visual Vi = node as Visual;
-            int Count = VisualTreeHelper.GetChildrenCount(Vi);
+            Visual visual = node as Visual;
+            int count = VisualTreeHelper.GetChildrenCount(visual);
             int i = 0;
-            while (i < Count) { Stack.Push(VisualTreeHelper.GetChild(Vi, i)); i++; }
+            while (i < count) { stack.Push(VisualTreeHelper.GetChild(visual, i)); i++; }
         }
         GC.KeepAlive(this);
     }
@@ -311,18 +301,10 @@ internal partial class App
             NavAdapter.Style = NewNavActiveStyle(AccentOf("Adapter"));
         }
         // Each sidebar label keeps its own page accent, active or not.
-        string OvHex = AccentOf("Overview");
-        Brush BrOv = (Brush)new BrushConverter().ConvertFromString(OvHex);
-        NavOverview.Foreground = BrOv;
-        string NetHex = AccentOf("Network");
-        Brush BrNet = (Brush)new BrushConverter().ConvertFromString(NetHex);
-        NavNetwork.Foreground = BrNet;
-        string SetHex = AccentOf("Settings");
-        Brush BrSet = (Brush)new BrushConverter().ConvertFromString(SetHex);
-        NavSettings.Foreground = BrSet;
-        string AdpHex = AccentOf("Adapter");
-        Brush BrAdp = (Brush)new BrushConverter().ConvertFromString(AdpHex);
-        NavAdapter.Foreground = BrAdp;
+        NavOverview.Foreground = (Brush)new BrushConverter().ConvertFromString(AccentOf("Overview"));
+        NavNetwork.Foreground = (Brush)new BrushConverter().ConvertFromString(AccentOf("Network"));
+        NavSettings.Foreground = (Brush)new BrushConverter().ConvertFromString(AccentOf("Settings"));
+        NavAdapter.Foreground = (Brush)new BrushConverter().ConvertFromString(AccentOf("Adapter"));
         SetPageAccent(pageName);
     }
 
