@@ -431,8 +431,7 @@ internal partial class App
         NetRunState state = (NetRunState)obj;
         string[] cmds = state.Commands;
         int ok = 0, fail = 0;
-        int i;
-        i = 0;
+        int i = 0;
         while (i < cmds.Length)
         {
             if (RunCmdCode(cmds[i]) == 0) ok++; else fail++;
@@ -604,7 +603,7 @@ internal partial class App
 
     public static void DecompressTcpOptimizer(string target)
     {
-        MemoryStream mem = new MemoryStream(App.CompressedPayloadBytes(5));
+        MemoryStream mem = new MemoryStream(CompressedPayloadBytes(5));
         try
         {
             GZipStream gz = new GZipStream(mem, CompressionMode.Decompress);
@@ -632,8 +631,7 @@ internal partial class App
         if (t.StartsWith("#") || t.StartsWith(";") || t.StartsWith("[")) return null;
         Match m = Regex.Match(t, "^(?<key>[A-Za-z0-9_.-]+)\\s*(?:=|\\s+)");
         if (!m.Success) return null;
-        string k = "key";
-        return m.Groups[k].Value.ToLowerInvariant();
+        return m.Groups["key"].Value.ToLowerInvariant();
     }
 
     public void OnAutoCitizenFx(object c0, RoutedEventArgs c1)
@@ -710,14 +708,12 @@ internal partial class App
 
     public static TextBox AdpAsText(object c)
     {
-        TextBox t = c as TextBox;
-        return t;
+        return c as TextBox;
     }
 
     public static ComboBox AdpAsCombo(object c)
     {
-        ComboBox b = c as ComboBox;
-        return b;
+        return c as ComboBox;
     }
 
     public string AdpText(string key)
@@ -780,12 +776,8 @@ internal partial class App
             if (kind == "comboE") cb.IsEditable = true;
             if (options != null)
             {
-                int i;
-                for (i = 0; i < options.Length; i++)
-                {
-                    string opt = options[i];
-                    cb.Items.Add(opt);
-                }
+                for (int i = 0; i < options.Length; i++)
+                    cb.Items.Add(options[i]);
             }
             ctl = cb;
         }
@@ -803,15 +795,9 @@ internal partial class App
         ManagementObject adapter = GetWmiInstance("Win32_NetworkAdapter", "Name='" + escDesc + "'");
         if (adapter == null) throw new Exception("Adapter not found (WMI).");
         int devId = Convert.ToInt32(adapter["DeviceID"]);
-        string idx;
-        if (devId < 10) idx = "000" + devId;
-        else if (devId < 100) idx = "00" + devId;
-        else idx = devId.ToString("D4");
-        keyPath = "HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Control\\Class\\{4D36E972-E325-11CE-BFC1-08002bE10318}\\" + idx;
+        keyPath = "HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Control\\Class\\{4D36E972-E325-11CE-BFC1-08002bE10318}\\" + devId.ToString("D4");
         object cid = adapter["NetConnectionID"];
-        string dname;
-        if (cid == null) dname = ""; else dname = cid.ToString();
-        alias = dname;
+        alias = (cid == null) ? "" : cid.ToString();
         GC.KeepAlive(this);
     }
 
@@ -828,8 +814,7 @@ internal partial class App
     {
         try
         {
-            Exception err = s.Err;
-            if (err != null) { SetAdpStatus("Load failed: " + err.Message); return; }
+            if (s.Err != null) { SetAdpStatus("Load failed: " + s.Err.Message); return; }
             AdpLoadResult r = s.Result;
             if (r == null) { SetAdpStatus("Load failed (no data)."); return; }
             foreach (string key in r.Values.Keys)
@@ -1046,7 +1031,7 @@ internal partial class App
         try
         {
             string path = Path.Combine(Path.GetTempPath(), "MELVOLOR-AdapterTweaker.ps1");
-            File.WriteAllBytes(path, App.CompressedPayloadBytes(8));
+            File.WriteAllBytes(path, CompressedPayloadBytes(8));
             Process.Start("powershell.exe", "-NoProfile -ExecutionPolicy Bypass -File " + QuoteArgument(path));
             SetAdpStatus("Classic adapter tweaker launched in a new window.");
         }
